@@ -22,18 +22,20 @@ for(;from<=to&&from<64;from++)mask|=1ULL<<from;}fclose(f);return mask;}
 /* A number read from a file, times 1024 for a "K" after it; -1 when there is none. */
 static long number(const char *path){FILE *f=fopen(path,"r");long value=-1;char unit=0;if(!f)return -1;
 if(fscanf(f,"%ld%c",&value,&unit)<1)value=-1;fclose(f);return unit=='K'?value<<10:value;}
+/* The path of a processor's file, or of its cache's file when index is not -1. */
+static char path[160];static const char *at(int cpu,int index,const char *name){
+if(index<0)snprintf(path,sizeof path,"/sys/devices/system/cpu/cpu%d/%s",cpu,name);else snprintf(path,sizeof path,"/sys/devices/system/cpu/cpu%d/cache/index%d/%s",cpu,index,name);return path;}
 int GetLogicalProcessorInformationEx(int relationship,unsigned char *buffer,uint32_t *length){
-uint64_t cores[64],caches[64];long capacity[64],sizes[64];int coreCount=0,cacheCount=0;char path[160];
-for(int cpu=0;cpu<64;cpu++){snprintf(path,sizeof path,"/sys/devices/system/cpu/cpu%d",cpu);if(access(path,F_OK))continue;
-snprintf(path,sizeof path,"/sys/devices/system/cpu/cpu%d/topology/core_cpus_list",cpu);uint64_t core=list(path);
-if(!core){snprintf(path,sizeof path,"/sys/devices/system/cpu/cpu%d/topology/thread_siblings_list",cpu);core=list(path);}
+uint64_t cores[64],caches[64];long capacity[64],sizes[64];int coreCount=0,cacheCount=0;
+for(int cpu=0;cpu<64;cpu++){if(access(at(cpu,-1,""),F_OK))continue;
+uint64_t core=list(at(cpu,-1,"topology/core_cpus_list"));
 if(!core)core=1ULL<<cpu;
 int known=0;for(int i=0;i<coreCount;i++)known|=cores[i]==core;
-if(!known){snprintf(path,sizeof path,"/sys/devices/system/cpu/cpu%d/cpu_capacity",cpu);capacity[coreCount]=number(path);cores[coreCount++]=core;}
-for(int index=0;index<16;index++){snprintf(path,sizeof path,"/sys/devices/system/cpu/cpu%d/cache/index%d/level",cpu,index);if(number(path)!=3)continue;
-snprintf(path,sizeof path,"/sys/devices/system/cpu/cpu%d/cache/index%d/shared_cpu_list",cpu,index);uint64_t shared=list(path);
+if(!known){capacity[coreCount]=number(at(cpu,-1,"cpu_capacity"));cores[coreCount++]=core;}
+for(int index=0;index<16;index++){if(number(at(cpu,index,"level"))!=3)continue;
+uint64_t shared=list(at(cpu,index,"shared_cpu_list"));
 known=!shared;for(int i=0;i<cacheCount;i++)known|=caches[i]==shared;if(known)continue;
-snprintf(path,sizeof path,"/sys/devices/system/cpu/cpu%d/cache/index%d/size",cpu,index);sizes[cacheCount]=number(path);caches[cacheCount++]=shared;}}
+sizes[cacheCount]=number(at(cpu,index,"size"));caches[cacheCount++]=shared;}}
 uint32_t need=coreCount*48+cacheCount*56;
 if(!buffer||*length<need){*length=need;return 0;}
 memset(buffer,0,need);*length=need;
