@@ -22,5 +22,5 @@ string key=line.Substring(0,at).Trim(),value=line.Substring(at+1).Trim();
 try{if(key=="GcBetweenTakes")TweaksPlugin.GcTakes=bool.Parse(value);else if(key=="GcBetweenTakesCap")GcBetweenTakesCap.Value=int.Parse(value);else if(key=="MainThreadPin")TweaksPlugin.PinOn=bool.Parse(value);}
 catch(Exception e){LogErrorOnce(e,"Read "+key,601);}}}
 catch(Exception e){LogErrorOnce(e,"Read",602);}}
-internal static void LogErrorOnce(Exception e,string where,int id){if(logged.Add(id))TweaksPlugin.L.LogError(where+": "+e.Message);}
-internal static void Note(string line){TweaksPlugin.L.LogInfo(line);}}}
+internal static void LogErrorOnce(Exception e,string where,int id){if(logged.Add(id))TweaksPlugin.Log.LogError(where+": "+e.Message);}
+internal static void Note(string line){TweaksPlugin.Log.LogInfo(line);}}}

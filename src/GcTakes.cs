@@ -17,13 +17,13 @@ if(can==moving){if(off&&Time.unscaledTime>=nextCheck){nextCheck=Time.unscaledTim
 long now=GC.GetTotalMemory(false);if(now>peak)peak=now;
 // The cap is in MB and is shifted to bytes as a long, so a cap of 512 becomes 536870912 bytes.
 if(now-startHeap>(long)GalroBexPlugin.GcBetweenTakesCap.Value<<20){capHit=true;Stop("the cap");
-TweaksPlugin.L.LogInfo("GcBetweenTakes: take "+take+" reached the cap of "+GalroBexPlugin.GcBetweenTakesCap.Value+" MB, so the collector is back on until the take ends");}}}
+TweaksPlugin.Log.LogInfo("GcBetweenTakes: take "+take+" reached the cap of "+GalroBexPlugin.GcBetweenTakesCap.Value+" MB, so the collector is back on until the take ends");}}}
 else if(can){moving=true;take++;capHit=false;startHeap=peak=GC.GetTotalMemory(false);nextCheck=0;
 try{GarbageCollector.GCMode=GarbageCollector.Mode.Disabled;off=true;}catch(Exception e){GalroBexPlugin.LogErrorOnce(e,"Tick",481);}}
 else{moving=false;
 long now=GC.GetTotalMemory(false);if(now>peak)peak=now;
 bool wasOff=off;Stop("the end of the take");
-if(take>0)TweaksPlugin.L.LogInfo("GcBetweenTakes: take "+take+", the heap grew "+((peak-startHeap)/1048576f).ToString("0.0")+" MB while you could move, cap hit: "+(capHit?"yes":"no")+(wasOff||capHit?"":", collector was on"));
+if(take>0)TweaksPlugin.Log.LogInfo("GcBetweenTakes: take "+take+", the heap grew "+((peak-startHeap)/1048576f).ToString("0.0")+" MB while you could move, cap hit: "+(capHit?"yes":"no")+(wasOff||capHit?"":", collector was on"));
 try{GC.Collect();}catch(Exception e){GalroBexPlugin.LogErrorOnce(e,"Tick",488);}}}
 internal static void Stop(string why){if(!off)return;off=false;
 try{GarbageCollector.GCMode=GarbageCollector.Mode.Enabled;}catch(Exception e){GalroBexPlugin.LogErrorOnce(e,"Stop",496);}

@@ -26,7 +26,7 @@ internal static void Refresh(){pending=true;}
 internal static void Tick(){if(!pending&&(!TweaksPlugin.PinOn||isPinned))return;pending=false;
 try{
 IntPtr me=GetCurrentThread();
-if(!TweaksPlugin.PinOn){if(isPinned){if(before!=UIntPtr.Zero)SetThreadAffinityMask(me,before);isPinned=false;TweaksPlugin.L.LogInfo("MainThreadPin: the main thread may run on any processor again");}
+if(!TweaksPlugin.PinOn){if(isPinned){if(before!=UIntPtr.Zero)SetThreadAffinityMask(me,before);isPinned=false;TweaksPlugin.Log.LogInfo("MainThreadPin: the main thread may run on any processor again");}
 seen=null;counted=0;return;}
 if(isPinned)return;
 if(seen==null){seen=new int[64];counted=0;}
@@ -36,11 +36,11 @@ List<KeyValuePair<ulong,int>> cores,caches;Table(out cores,out caches);
 string why;ulong mask=Choose(cores,caches,seen,out why);
 // A zero mask still sets isPinned, so Tick stops retrying. A refused mask leaves isPinned false,
 // so sampling starts over.
-if(mask==0){TweaksPlugin.L.LogInfo("MainThreadPin: not pinned, "+why);seen=null;isPinned=true;before=UIntPtr.Zero;return;}
+if(mask==0){TweaksPlugin.Log.LogInfo("MainThreadPin: not pinned, "+why);seen=null;isPinned=true;before=UIntPtr.Zero;return;}
 before=SetThreadAffinityMask(me,new UIntPtr(mask));
-if(before==UIntPtr.Zero){TweaksPlugin.L.LogWarning("MainThreadPin: Windows refused the processor mask "+mask.ToString("X"));seen=null;return;}
+if(before==UIntPtr.Zero){TweaksPlugin.Log.LogWarning("MainThreadPin: Windows refused the processor mask "+mask.ToString("X"));seen=null;return;}
 pinned=new UIntPtr(mask);isPinned=true;
-TweaksPlugin.L.LogInfo("MainThreadPin: the main thread stays on processors "+mask.ToString("X")+" from now on ("+why+")");seen=null;
+TweaksPlugin.Log.LogInfo("MainThreadPin: the main thread stays on processors "+mask.ToString("X")+" from now on ("+why+")");seen=null;
 }catch(Exception e){GalroBexPlugin.LogErrorOnce(e,"Tick",550);}}
 /// <summary>
 /// Fast cores are those with the highest value in cores, skipping any whose mask includes processor
