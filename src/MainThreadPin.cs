@@ -49,10 +49,10 @@ TweaksPlugin.Log.LogInfo("MainThreadPin: the main thread stays on processors "+m
 /// </summary>
 internal static ulong Choose(List<KeyValuePair<ulong,int>> cores,List<KeyValuePair<ulong,int>> caches,int[] seen,out string why){
 int level=-1;foreach(KeyValuePair<ulong,int> c in cores)level=Math.Max(level,c.Value);
-ulong fast=0;int finished=0;
-foreach(KeyValuePair<ulong,int> c in cores)if(c.Value==level&&(c.Key&1)==0){fast|=c.Key;finished++;}
+ulong fast=0;int fastCores=0;
+foreach(KeyValuePair<ulong,int> c in cores)if(c.Value==level&&(c.Key&1)==0){fast|=c.Key;fastCores++;}
 if(fast==0){why="no fast core besides the first";return 0;}
-why=finished+" fast cores besides the first";
+why=fastCores+" fast cores besides the first";
 int caching=0;foreach(KeyValuePair<ulong,int> c in caches)if((c.Key&fast)!=0)caching++;
 // When several caches cover fast cores, this keeps the largest, with ties going to the one with
 // the most samples.
