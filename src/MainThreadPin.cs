@@ -74,7 +74,7 @@ IntPtr buffer=Marshal.AllocHGlobal((int)need);
 try{if(!GetLogicalProcessorInformationEx(65535,buffer,ref need))return;
 int at=0;
 // Records vary in length; a non-positive length ends the walk instead of looping forever.
-while(at<(long)need){
+while(at<need){
 int type=Marshal.ReadInt32(buffer,at),length=Marshal.ReadInt32(buffer,at+4);
 if(length<=0)return;
 if(type==0&&Marshal.ReadInt16(buffer,at+40)==0)cores.Add(new KeyValuePair<ulong,int>((ulong)Marshal.ReadInt64(buffer,at+32),Marshal.ReadByte(buffer,at+9)));
